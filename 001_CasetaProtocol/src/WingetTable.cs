@@ -21,9 +21,9 @@ public static partial class WingetTable
 
     public static IEnumerable<Dictionary<string, string>> Parse(string salida, string[] campos)
     {
-        // Normalizing CR to LF handles CRLF and bare CR output. CRLF leaves empty lines behind,
-        // which the row loop skips.
-        var lineas = salida.Replace("\r", "\n").Split('\n');
+        // CRLF becomes one LF, so the header stays right above the separator; a bare CR
+        // (progress output) becomes a line break too.
+        var lineas = salida.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n');
         // fila separadora: más de 10 guiones y nada más (winget sin color)
         var sep = Array.FindIndex(lineas, l => l.Trim().Length > 10
             && l.Trim().All(c => c == '-'));
