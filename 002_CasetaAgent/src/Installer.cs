@@ -33,13 +33,7 @@ public static class Installer
     {
         var apartado = NuevoTemporal("Caseta.old", ".exe");
         File.Move(Actual, apartado);
-        try { File.Move(nuevo, Actual); }
-        catch
-        {
-            // Sin el nuevo en su sitio, el viejo vuelve al suyo.
-            File.Move(apartado, Actual);
-            throw;
-        }
+        File.Move(nuevo, Actual);
         Log.Info($"actualización: v{version} montada; el agente se reinicia.");
         _ = Task.Run(async () =>
         {
