@@ -71,7 +71,7 @@ public class HubTests
             var cmd = Firmas.Orden(Firmas.Clave(), "list_processes", new { }, id);
             // El hub conoce el equipo en cuanto acepta su saludo.
             await Esperar(async () => await Intentar(() => http.PostAsJsonAsync($"/orden/{id}", new { jobId = "j1", cmd })) is { IsSuccessStatusCode: true } ? "" : null);
-            Assert.Contains($"Hello {id}: aceptado", lineas);
+            await Esperar(() => Task.FromResult(lineas.FirstOrDefault(l => l == $"Hello {id}: aceptado")));
 
             var r = await Esperar(async () => (await http.GetAsync("/resultados/j1")) is { IsSuccessStatusCode: true } ok
                 ? await ok.Content.ReadFromJsonAsync<CommandResult>() : null);
@@ -79,7 +79,8 @@ public class HubTests
             await Esperar(() => Task.FromResult(lineas.FirstOrDefault(l => l.StartsWith($"Estado {id}: {{"))));
 
             Assert.Equal("ok", await HelpPipe.Enviar("No me\nfunciona la impresora"));
-            Assert.Equal("espera", await HelpPipe.Enviar("¿Hay alguien?"));
+            // "" solo dice que la tubería estaba entre dos clientes (en Linux es un socket que se vuelve a abrir).
+            Assert.Equal("espera", await Esperar(async () => await HelpPipe.Enviar("¿Hay alguien?") is { Length: > 0 } s ? s : null));
             await Esperar(() => Task.FromResult(lineas.FirstOrDefault(l => l == $"Ayuda {id}: No me")));
         }
         finally
