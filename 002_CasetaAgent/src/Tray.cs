@@ -117,7 +117,7 @@ public static class Tray
             {
                 try
                 {
-                    var p = Process.Start(new ProcessStartInfo(
+                    using var p = Process.Start(new ProcessStartInfo(
                         Path.Combine(Environment.SystemDirectory, "shutdown.exe"), "/a")
                     { CreateNoWindow = true, UseShellExecute = false });
                     // If shutdown.exe is still running after 5 s, reading ExitCode throws. The

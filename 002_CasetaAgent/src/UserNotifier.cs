@@ -69,7 +69,7 @@ public static class UserNotifier
         {
             UseShellExecute = false, CreateNoWindow = true,
             ArgumentList = { "-e", script },
-        });
+        })?.Dispose();
     }
 
     /// <summary>
