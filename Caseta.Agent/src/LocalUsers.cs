@@ -124,7 +124,7 @@ public static class LocalUsers
     /// <summary>
     /// list_users: las cuentas locales del equipo con si están activas, son administradores, su SID y su último uso.
     /// </summary>
-    public static (string, object?) List() => ("completed", new ListResult<List<Usuario>>(Leer()));
+    public static (string, object?) List() => ("completed", new { items = Leer() });
 
     /// <summary>
     /// Campo texto del payload, o null si falta o no es texto.
@@ -162,11 +162,11 @@ public static class LocalUsers
     {
         // The account must exist in the current listing, so hidden system accounts cannot be
         // targeted by name.
-        if (Buscar(p, out _) is not { } u) return ("failed", new ErrorMessage<string>("no existe ese usuario local"));
+        if (Buscar(p, out _) is not { } u) return ("failed", new { error = "no existe ese usuario local" });
         // The reply key is checked before the password is changed, so a missing key never leaves a
         // reset password that nobody received.
         if (P(p, "replyKey") is not { Length: > 0 } clave)
-            return ("failed", new ErrorMessage<string>("falta la clave de respuesta (actualiza la consola)"));
+            return ("failed", new { error = "falta la clave de respuesta (actualiza la consola)" });
 
         var nueva = Generar();
         using (var cuenta = new DirectoryEntry($"WinNT://./{u.nombre},user"))
@@ -179,7 +179,7 @@ public static class LocalUsers
         Log.Info($"local_user_reset_password: contraseña de {u.nombre} cambiada.");
         // Only the sealed form of the password leaves the agent; the log line above carries the
         // name but not the password.
-        return ("completed", new PasswordResetReply<string, SealedReply>(u.nombre, SealedReplyCodec.Seal(clave, nueva)));
+        return ("completed", new { user = u.nombre, password = SealedReplyCodec.Seal(clave, nueva) });
     }
 
     /// <summary>
@@ -191,11 +191,11 @@ public static class LocalUsers
         // A missing user, a missing admin field or a non-boolean admin field all return the same
         // failure.
         if (Buscar(p, out var todos) is not { } u || B(p, "admin") is not { } admin)
-            return ("failed", new ErrorMessage<string>("faltan usuario o admin"));
+            return ("failed", new { error = "faltan usuario o admin" });
         // Removing rights is refused when no other account is both admin and active; the target's
         // own SID is excluded so it does not count itself.
         if (!admin && u.admin && !todos.Any(x => x.admin && x.activo && x.sid != u.sid))
-            return ("failed", new ErrorMessage<string>("es el único administrador activo: el equipo se quedaría sin ninguno"));
+            return ("failed", new { error = "es el único administrador activo: el equipo se quedaría sin ninguno" });
 
         using var grupo = new DirectoryEntry($"WinNT://./{GrupoAdmins()},group");
         string ruta = $"WinNT://./{u.nombre},user";
@@ -203,7 +203,7 @@ public static class LocalUsers
         // completes without touching the group.
         if (admin && !u.admin) grupo.Invoke("Add", ruta);
         if (!admin && u.admin) grupo.Invoke("Remove", ruta);
-        return ("completed", new AdminChangeReply<string, bool>(u.nombre, admin));
+        return ("completed", new { user = u.nombre, admin });
     }
 
     /// <summary>
@@ -212,11 +212,11 @@ public static class LocalUsers
     public static (string, object?) Enable(JsonElement p)
     {
         if (Buscar(p, out var todos) is not { } u || B(p, "enabled") is not { } enabled)
-            return ("failed", new ErrorMessage<string>("faltan usuario o activo"));
+            return ("failed", new { error = "faltan usuario o activo" });
         // Disabling the last active administrator is blocked by the same rule as removing its
         // rights.
         if (!enabled && u.admin && !todos.Any(x => x.admin && x.activo && x.sid != u.sid))
-            return ("failed", new ErrorMessage<string>("es el único administrador activo: el equipo se quedaría sin ninguno"));
+            return ("failed", new { error = "es el único administrador activo: el equipo se quedaría sin ninguno" });
 
         using var cuenta = new DirectoryEntry($"WinNT://./{u.nombre},user");
         // UserFlags is a bitmask; 0x2 is the account-disabled bit, and every other bit is kept as
@@ -224,7 +224,7 @@ public static class LocalUsers
         int flags = (int)cuenta.Properties["UserFlags"].Value!;
         cuenta.Properties["UserFlags"].Value = enabled ? flags & ~0x2 : flags | 0x2;
         cuenta.CommitChanges();
-        return ("completed", new EnableChangeReply<string, bool>(u.nombre, enabled));
+        return ("completed", new { user = u.nombre, enabled });
     }
 
     private const string Mayus = "ABCDEFGHJKLMNPQRSTUVWXYZ";

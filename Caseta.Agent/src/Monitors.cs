@@ -149,10 +149,10 @@ public static class CasetaVentanas {
     {
         // The script depends on user32 and dwmapi, so on any other system the task fails before
         // launching anything.
-        if (!OperatingSystem.IsWindows()) return ("failed", new ErrorMessage<string>("solo Windows"));
+        if (!OperatingSystem.IsWindows()) return ("failed", new { error = "solo Windows" });
         // A fixed path is used instead of searching PATH, so a missing file fails here with a
         // clear message.
-        if (!File.Exists(PowerShell)) return ("failed", new ErrorMessage<string>("no se encuentra PowerShell en este equipo"));
+        if (!File.Exists(PowerShell)) return ("failed", new { error = "no se encuentra PowerShell en este equipo" });
 
         // EncodedCommand expects Base64 of UTF-16LE text, which is what Encoding.Unicode produces;
         // another encoding would be rejected or misread.
@@ -167,15 +167,15 @@ public static class CasetaVentanas {
         // includes the screen count.
         int? monitors = Count();
         if (!lanzado)
-            return ("failed", new ErrorMessage<string>($"no se pudo actuar en la sesión del usuario: {quien}"));
+            return ("failed", new { error = $"no se pudo actuar en la sesión del usuario: {quien}" });
         // A null exit code means the wait timed out, so how many windows were moved is unknown.
-        if (codigo is null) return ("failed", new ErrorMessage<string>("el equipo no terminó de mover las ventanas a tiempo"));
+        if (codigo is null) return ("failed", new { error = "el equipo no terminó de mover las ventanas a tiempo" });
         // Codes of 1000 or more, including 1001 from the script's catch, and negative values mean
         // failure; 0 up to 999 is a count of moved windows.
-        if (codigo is >= ErrorBase or < 0) return ("failed", new ErrorMessage<string>($"no se pudieron mover las ventanas (código {codigo})"));
+        if (codigo is >= ErrorBase or < 0) return ("failed", new { error = $"no se pudieron mover las ventanas (código {codigo})" });
         Log.Info($"gather_windows: {codigo} ventana(s) traída(s) a la pantalla principal; pantallas={monitors}");
         // Zero moved windows is still a success: every visible window was already on the main
         // screen.
-        return ("completed", new GatherWindowsReply<int?, int?>(codigo, monitors));
+        return ("completed", new { moved = codigo, monitors });
     }
 }
