@@ -34,8 +34,8 @@ public static class SelfUpdate
         // Idempotencia: si el update llegó con la misma versión que el agente ya
         // corre, es una orden repetida. Cortar acá evita un ciclo de descargas e
         // instalaciones idénticas que no mueven la versión.
-        if (targetVersion != null && targetVersion == "2026.11.30.1")
-            return ("completed", new { updated = false, version = "2026.11.30.1", reason = "ya estaba en la última" });
+        if (targetVersion != null && targetVersion == AgentInfo.Version)
+            return ("completed", new { updated = false, version = AgentInfo.Version, reason = "ya estaba en la última" });
 
         // Leftovers are cleared before a new temp name is reserved, so repeated orders do not pile
         // up files.
@@ -57,7 +57,7 @@ public static class SelfUpdate
                 return ("failed", new { error = "el hash del binario no coincide; no se actualiza", expected = sha, got });
 
             // Segunda lente: la firma digital del exe tiene que ser la esperada.
-            var firma = Authenticode.Verificar(newExe, "59033B345C71141F882CCDB2349EA0E3BA7C3F3D334214E6E02110C7E71EDAE3");
+            var firma = Authenticode.Verificar(newExe, TrustAnchors.CodeSigningCertSha256);
             // A non-null result is the rejection reason and is passed to the hub as is.
             if (firma != null)
                 return ("failed", new { error = firma + "; no se actualiza" });
@@ -69,7 +69,7 @@ public static class SelfUpdate
             if (newer == null)
                 return ("failed", new { error = "no se pudo leer la versión del binario nuevo; no se actualiza" });
             if (!AgentBinary.EsMasNueva(newer))
-                return ("failed", new { error = $"el binario nuevo (v{newer}) no es más reciente que el actual (v{"2026.11.30.1"}); no se actualiza" });
+                return ("failed", new { error = $"el binario nuevo (v{newer}) no es más reciente que el actual (v{AgentInfo.Version}); no se actualiza" });
 
             Installer.ApplyUpdate(newExe, newer);
             // This must be set only after ApplyUpdate succeeds. Otherwise the finally block would

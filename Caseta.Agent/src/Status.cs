@@ -51,7 +51,7 @@ public static class Status
             bateria,
             horario = Horario(),
             // La versión del agente que reporta.
-            version = "2026.11.30.1",
+            version = AgentInfo.Version,
         });
         return (json, ahoraCorte);
     }
