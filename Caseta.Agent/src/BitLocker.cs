@@ -1,5 +1,7 @@
 using System.Management;
+using System.Text.Json;
 using Caseta.Protocol;
+using Microsoft.Win32;
 
 namespace Caseta.Agent;
 
@@ -26,28 +28,27 @@ public static class BitLocker
     /// <summary>Clave de directivas donde se guarda el aviso legal del inicio de sesión.</summary>
     private const string PolSystem = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System";
 
-    public static System.ValueTuple<string, object?> Escrow(System.Text.Json.JsonElement p)
+    public static (string, object?) Escrow(JsonElement p)
     {
-        System.Text.Json.JsonElement pubEl;
-        string? escrowPub = p.ValueKind == System.Text.Json.JsonValueKind.Object
-                            && p.TryGetProperty("escrowPub", out pubEl)
-                            && pubEl.ValueKind == System.Text.Json.JsonValueKind.String
+        string? escrowPub = p.ValueKind == JsonValueKind.Object
+                            && p.TryGetProperty("escrowPub", out var pubEl)
+                            && pubEl.ValueKind == JsonValueKind.String
                                 ? pubEl.GetString()
                                 : null;
-        if (string.IsNullOrEmpty(escrowPub)) return new("failed", new { error = "falta la clave de custodia" });
+        if (string.IsNullOrEmpty(escrowPub)) return ("failed", new { error = "falta la clave de custodia" });
 
-        var keys = new System.Collections.Generic.List<object>();
-        var sinProtectores = new System.Collections.Generic.List<string>();
-        using (var searcher = new System.Management.ManagementObjectSearcher(Ns, "SELECT * FROM Win32_EncryptableVolume"))
+        var keys = new List<object>();
+        var sinProtectores = new List<string>();
+        using (var searcher = new ManagementObjectSearcher(Ns, "SELECT * FROM Win32_EncryptableVolume"))
         {
-            foreach (System.Management.ManagementObject obj in searcher.Get())
+            foreach (ManagementObject obj in searcher.Get())
             using (obj)
             {
                 string? letra = obj["DriveLetter"] as string;     // null en volúmenes de sistema sin letra
                 // Volumes without a drive letter are skipped entirely and appear neither in keys
                 // nor in missingOn.
                 if (letra == null) continue;
-                int status = System.Convert.ToInt32(obj["ProtectionStatus"] ?? 0);
+                int status = Convert.ToInt32(obj["ProtectionStatus"] ?? 0);
                 // Any status other than 1, including a missing value read as 0, lists the letter
                 // under missingOn and seals nothing for it.
                 if (status != 1) { sinProtectores.Add(letra); continue; }   // solo 1 = protección activa
@@ -78,7 +79,7 @@ public static class BitLocker
                 }
             }
             Log.Info($"bitlocker_escrow: {keys.Count} clave(s) sellada(s); sin BitLocker: {string.Join(", ", sinProtectores)}");
-            return new("completed", new { keys, missingOn = sinProtectores });
+            return ("completed", new { keys, missingOn = sinProtectores });
         }
     }
 
@@ -86,83 +87,79 @@ public static class BitLocker
     /// <remarks>El bloqueo fuerte solo se aplica si el protector indicado está entre estos.</remarks>
     private static string[] ProtectoresDeC()
     {
-        using var searcher = new System.Management.ManagementObjectSearcher(Ns, @"SELECT * FROM Win32_EncryptableVolume WHERE DriveLetter='C:'");
-        foreach (System.Management.ManagementObject obj in searcher.Get())
+        using var searcher = new ManagementObjectSearcher(Ns, @"SELECT * FROM Win32_EncryptableVolume WHERE DriveLetter='C:'");
+        foreach (ManagementObject obj in searcher.Get())
         using (obj)
             return Protectores(obj);
-        return System.Array.Empty<string>();
+        return Array.Empty<string>();
     }
 
-    private static string[] Protectores(System.Management.ManagementObject vol)
+    private static string[] Protectores(ManagementObject vol)
     {
         var prmIds = vol.GetMethodParameters("GetKeyProtectors");
         prmIds["KeyProtectorType"] = NumericalPassword;
         var ids = vol.InvokeMethod("GetKeyProtectors", prmIds, null);
-        return ids?["VolumeKeyProtectorID"] as string[] ?? System.Array.Empty<string>();
+        return ids?["VolumeKeyProtectorID"] as string[] ?? Array.Empty<string>();
     }
 
-    public static async System.Threading.Tasks.Task<System.ValueTuple<string, object?>> Lock(System.Text.Json.JsonElement p)
+    public static async Task<(string, object?)> Lock(JsonElement p)
     {
-        bool esObjeto = p.ValueKind == System.Text.Json.JsonValueKind.Object;
-        System.Text.Json.JsonElement quitarEl;
-        bool quitar = esObjeto && p.TryGetProperty("quitar", out quitarEl) && quitarEl.ValueKind == System.Text.Json.JsonValueKind.True;
-        System.Text.Json.JsonElement fuerteEl;
-        bool fuerte = esObjeto && p.TryGetProperty("fuerte", out fuerteEl) && fuerteEl.ValueKind == System.Text.Json.JsonValueKind.True;
-        System.Text.Json.JsonElement mensajeEl;
-        string mensaje = esObjeto && p.TryGetProperty("mensaje", out mensajeEl) && mensajeEl.ValueKind == System.Text.Json.JsonValueKind.String
+        bool esObjeto = p.ValueKind == JsonValueKind.Object;
+        bool quitar = esObjeto && p.TryGetProperty("quitar", out var quitarEl) && quitarEl.ValueKind == JsonValueKind.True;
+        bool fuerte = esObjeto && p.TryGetProperty("fuerte", out var fuerteEl) && fuerteEl.ValueKind == JsonValueKind.True;
+        string mensaje = esObjeto && p.TryGetProperty("mensaje", out var mensajeEl) && mensajeEl.ValueKind == JsonValueKind.String
                              ? (mensajeEl.GetString() ?? "").Trim()
                              : "";
         // Caps the notice at 400 characters after trimming.
         if (mensaje.Length > 400) mensaje = mensaje.Substring(0, 400);
 
-        using var pol = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(PolSystem, true);
+        using var pol = Registry.LocalMachine.CreateSubKey(PolSystem, true);
         // Removing only clears the notice values; it neither locks nor unlocks the session and
         // ignores fuerte.
         if (quitar)
         {
             pol.DeleteValue("legalnoticecaption", false);
             pol.DeleteValue("legalnoticetext", false);
-            return new("completed", new { removed = true });
+            return ("completed", new { removed = true });
         }
 
         // The notice is written before the lock attempt, so it stays in place even when the lock
         // or the hard path later fails.
-        pol.SetValue("legalnoticecaption", "Equipo bloqueado por la empresa", Microsoft.Win32.RegistryValueKind.String);
+        pol.SetValue("legalnoticecaption", "Equipo bloqueado por la empresa", RegistryValueKind.String);
         pol.SetValue("legalnoticetext",
                      mensaje.Length > 0 ? mensaje : "Este equipo pertenece a la empresa. Si lo has encontrado, llama a la oficina.",
-                     Microsoft.Win32.RegistryValueKind.String);
+                     RegistryValueKind.String);
 
         bool bloqueada = UserSession.Launch(Exec.Sistema("rundll32.exe"), "user32.dll,LockWorkStation", out _, false, null);
         // The soft lock reports completed even if launching the lock command failed; locked
         // carries the real outcome.
-        if (!fuerte) return new("completed", new { locked = bloqueada, hard = false });
+        if (!fuerte) return ("completed", new { locked = bloqueada, hard = false });
 
-        var volC = System.Linq.Enumerable.FirstOrDefault(Inventory.BitLockerVolumes(),
-                       (Inventory.BitLockerVolume v) => v.unidad.StartsWith("C", System.StringComparison.OrdinalIgnoreCase));
+        var volC = Inventory.BitLockerVolumes().FirstOrDefault(
+                       v => v.unidad.StartsWith("C", StringComparison.OrdinalIgnoreCase));
         if (volC is null || !volC.protegido)
-            return new("failed", new { error = "el bloqueo fuerte necesita BitLocker activado en C:", locked = bloqueada });
+            return ("failed", new { error = "el bloqueo fuerte necesita BitLocker activado en C:", locked = bloqueada });
 
-        System.Text.Json.JsonElement protEl;
         // protectorId is read without checking esObjeto, but fuerte being true already implies p
         // is an object.
-        string? protectorId = p.TryGetProperty("protectorId", out protEl) && protEl.ValueKind == System.Text.Json.JsonValueKind.String
+        string? protectorId = p.TryGetProperty("protectorId", out var protEl) && protEl.ValueKind == JsonValueKind.String
                                   ? protEl.GetString()
                                   : null;
         // Forcing recovery is refused unless the caller names a numerical protector currently on
         // C:, so the reboot never demands a key the server lacks.
         if (string.IsNullOrEmpty(protectorId)
-            || !System.Linq.Enumerable.Contains(ProtectoresDeC(), protectorId, System.StringComparer.OrdinalIgnoreCase))
-            return new("failed", new { error = "la clave de recuperación de C: no coincide con la guardada: vuelve a guardarla antes del bloqueo fuerte", locked = bloqueada });
+            || !ProtectoresDeC().Contains(protectorId, StringComparer.OrdinalIgnoreCase))
+            return ("failed", new { error = "la clave de recuperación de C: no coincide con la guardada: vuelve a guardarla antes del bloqueo fuerte", locked = bloqueada });
 
-        var res = await Exec.Run(Exec.Sistema("manage-bde.exe"), ["-forcerecovery", "C:"], System.TimeSpan.FromMinutes(1), null);
+        var res = await Exec.Run(Exec.Sistema("manage-bde.exe"), ["-forcerecovery", "C:"], TimeSpan.FromMinutes(1), null);
         // If manage-bde fails, no reboot is scheduled; the notice and session lock remain.
         if (res.Code != 0)
-            return new("failed", new { error = $"manage-bde falló (código {res.Code})", output = Exec.Cola(res.Output, 15, 3000), locked = bloqueada });
+            return ("failed", new { error = $"manage-bde falló (código {res.Code})", output = Exec.Cola(res.Output, 15, 3000), locked = bloqueada });
 
         // The reboot's exit code is not checked: once recovery is forced the result is reported as
         // completed regardless.
-        await Exec.Run(Exec.Sistema("shutdown.exe"), ["/r", "/t", "15", "/c", "Equipo bloqueado por la empresa."], System.TimeSpan.FromSeconds(30), null);
+        await Exec.Run(Exec.Sistema("shutdown.exe"), ["/r", "/t", "15", "/c", "Equipo bloqueado por la empresa."], TimeSpan.FromSeconds(30), null);
         Log.Info("lock_device: bloqueo fuerte aplicado (pedirá la clave de recuperación al arrancar).");
-        return new("completed", new { locked = bloqueada, hard = true });
+        return ("completed", new { locked = bloqueada, hard = true });
     }
 }

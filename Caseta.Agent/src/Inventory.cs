@@ -1,5 +1,7 @@
 using System.Globalization;
 using System.Management;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
@@ -230,15 +232,15 @@ public static class Inventory
         { nombre = Str(mo, "Name"), predeterminada = mo["Default"] is true, red = mo["Network"] is true, puerto = Str(mo, "PortName"), sinConexion = mo["WorkOffline"] is true })
         .Where(p => p.nombre is not null && !p.nombre.Contains("OneNote") && !p.nombre.StartsWith("Microsoft XPS")).Take(20).ToList();
 
-    private static object Red() => System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
-        .Where(n => n.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up)
-        .Where(n => n.NetworkInterfaceType != System.Net.NetworkInformation.NetworkInterfaceType.Loopback)
+    private static object Red() => NetworkInterface.GetAllNetworkInterfaces()
+        .Where(n => n.OperationalStatus == OperationalStatus.Up)
+        .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
         .Select(n => new
         {
             nombre = n.Name, descripcion = n.Description, tipo = n.NetworkInterfaceType.ToString(),
             mac = n.GetPhysicalAddress().ToString(),
             mbps = n.Speed > 0 ? n.Speed / 1_000_000 : 0,
-            ipv4 = n.GetIPProperties().UnicastAddresses.FirstOrDefault(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)?.Address.ToString(),
+            ipv4 = n.GetIPProperties().UnicastAddresses.FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork)?.Address.ToString(),
         }).Take(12).ToList();
 
     /// <summary>

@@ -1,7 +1,4 @@
-using System;
-using System.Collections.Generic;
 using System.DirectoryServices;
-using System.Linq;
 using System.Management;
 using System.Security.Cryptography;
 using System.Security.Principal;
@@ -35,13 +32,13 @@ public static class LocalUsers
     {
         // The machine name filters Win32_UserAccount to this computer's own accounts; without the
         // Domain condition a domain-joined machine can also return domain accounts.
-        var equipo = System.Environment.MachineName;
+        var equipo = Environment.MachineName;
         // This is read once per call, so the admin flag of every listed account reflects the same
         // moment as the listing.
         var admins = MiembrosAdmins();
 
         // Último uso: el del perfil de cada cuenta (sólo existe si ha iniciado sesión al menos una vez).
-        var ultimoUso = new Dictionary<string, DateTimeOffset>(System.StringComparer.OrdinalIgnoreCase);
+        var ultimoUso = new Dictionary<string, DateTimeOffset>(StringComparer.OrdinalIgnoreCase);
         // An account that has never signed in has no profile, so it gets no entry here and its
         // last use stays null.
         using (var perfiles = new ManagementObjectSearcher("SELECT SID, LastUseTime FROM Win32_UserProfile"))
@@ -90,7 +87,7 @@ public static class LocalUsers
     /// </summary>
     private static HashSet<string> MiembrosAdmins()
     {
-        var sids = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var sids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // The group is looked up by its translated name, because ADSI's WinNT provider addresses
         // groups by name, not by SID.
         using var grupo = new DirectoryEntry($"WinNT://./{GrupoAdmins()},group");
@@ -103,7 +100,7 @@ public static class LocalUsers
                 if (cuenta.Properties["objectSid"]?.Value is not byte[] bytes) continue;   // cuentas sin SID (foráneas)
                 sids.Add(new SecurityIdentifier(bytes, 0).Value);
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 // One unreadable member is logged and skipped; the rest of the group is still
                 // collected.
@@ -115,7 +112,7 @@ public static class LocalUsers
     /// <summary>
     /// Cuentas de sistema que no se listan (ocultas en pantalla de inicio: DefaultAccount, WDAGUtilityAccount, Guest...).
     /// </summary>
-    private static readonly HashSet<string> Internas = new(System.StringComparer.OrdinalIgnoreCase)
+    private static readonly HashSet<string> Internas = new(StringComparer.OrdinalIgnoreCase)
         { "DefaultAccount", "WDAGUtilityAccount", "Guest", "Invitado" };
 
     public sealed record Usuario(string nombre, string? nombreCompleto, bool activo, bool admin, string sid,
@@ -149,7 +146,7 @@ public static class LocalUsers
         // the same snapshot.
         todos = Leer();
         return P(p, "user") is { } nombre
-            ? todos.FirstOrDefault(u => u.nombre.Equals(nombre, System.StringComparison.OrdinalIgnoreCase))
+            ? todos.FirstOrDefault(u => u.nombre.Equals(nombre, StringComparison.OrdinalIgnoreCase))
             : null;
     }
 

@@ -1,6 +1,5 @@
-using System;
-using System.IO;
 using System.Management;
+using System.Text;
 
 namespace Caseta.Agent;
 
@@ -130,7 +129,7 @@ public static class CasetaVentanas {
             // Zero active monitors is reported as null, the same as a failed count, not as 0.
             return n > 0 ? n : null;
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             // Any WMI failure, such as a missing namespace or class, is logged and becomes null
             // instead of failing the task.
@@ -156,13 +155,13 @@ public static class CasetaVentanas {
 
         // EncodedCommand expects Base64 of UTF-16LE text, which is what Encoding.Unicode produces;
         // another encoding would be rejected or misread.
-        string codificado = System.Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(Script));
+        string codificado = Convert.ToBase64String(Encoding.Unicode.GetBytes(Script));
 
         // Windows can only be moved from inside the user's desktop session, so the script is
         // launched there and this waits at most 20 seconds for it to finish.
         bool lanzado = UserSession.Launch(PowerShell,
                 $"-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand {codificado}",
-                out string? quien, out int? codigo, true, System.TimeSpan.FromSeconds(20));
+                out string? quien, out int? codigo, true, TimeSpan.FromSeconds(20));
         // Monitors are counted before checking the result so every reply that reaches the end
         // includes the screen count.
         int? monitors = Count();

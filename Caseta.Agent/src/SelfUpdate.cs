@@ -1,4 +1,6 @@
 using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text.Json;
 
 namespace Caseta.Agent;
 
@@ -17,7 +19,7 @@ public static class SelfUpdate
     /// "failed" instead of throwing, and any temp file that was not handed to the installer is
     /// deleted.
     /// </summary>
-    public static async Task<(string Status, object Output)> Run(System.Text.Json.JsonElement p, string hubBase)
+    public static async Task<(string Status, object Output)> Run(JsonElement p, string hubBase)
     {
         if (!OperatingSystem.IsWindows())
             return ("failed", new { error = "la autoactualización solo está disponible en Windows" });
@@ -96,11 +98,11 @@ public static class SelfUpdate
     internal static string Sha256File(string path)
     {
         using var fs = File.OpenRead(path);
-        return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(fs)).ToLowerInvariant();
+        return Convert.ToHexString(SHA256.HashData(fs)).ToLowerInvariant();
     }
 
-    private static string? GetStr(System.Text.Json.JsonElement p, string name)
-        => p.ValueKind == System.Text.Json.JsonValueKind.Object
-           && p.TryGetProperty(name, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String
+    private static string? GetStr(JsonElement p, string name)
+        => p.ValueKind == JsonValueKind.Object
+           && p.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
             ? v.GetString() : null;
 }

@@ -124,7 +124,7 @@ public static class Status
             if (!DateTime.TryParseExact(t.Trim(),
                     new[] { "M/d/yyyy", "MM/dd/yyyy", "d/M/yyyy", "yyyyMMdd" },
                     CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var d))
-                if (!long.TryParse(t, System.Globalization.NumberStyles.HexNumber, null, out var ft)
+                if (!long.TryParse(t, NumberStyles.HexNumber, null, out var ft)
                     || !TryFileTime(ft, out d))
                     continue;
             // Dates more than a day in the future are dropped so that one bad row cannot become

@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Caseta.Protocol;
 
 namespace Caseta.Agent;
@@ -67,8 +69,7 @@ public static class TrustAnchors
     /// El certificado de firma de código incrustado, solo si su SHA-256 coincide con
     /// el anclado.
     /// </summary>
-    public static System.Security.Cryptography.X509Certificates.X509Certificate2
-        CodeSigningCertificate()
+    public static X509Certificate2 CodeSigningCertificate()
     {
         // A missing resource throws. There is no fallback certificate.
         using var s = typeof(TrustAnchors).Assembly.GetManifestResourceStream(CertResource)
@@ -77,16 +78,15 @@ public static class TrustAnchors
         s.CopyTo(ms);
         byte[] raw = ms.ToArray();
         // Si el recurso no es bit a bit el anclado, no hay certificado.
-        string h = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(raw));
+        string h = Convert.ToHexString(SHA256.HashData(raw));
         // Convert.ToHexString produces uppercase. The case-insensitive comparison lets the
         // anchored constant be written in either case.
         if (!string.Equals(h, CodeSigningCertSha256, StringComparison.OrdinalIgnoreCase))
-            throw new System.Security.Cryptography.CryptographicException(
+            throw new CryptographicException(
                 "el certificado incrustado no es el anclado (SHA-256 " + h + ")");
         // The certificate is loaded from the same bytes that were hashed, so the bytes checked are
         // exactly the bytes returned.
-        return System.Security.Cryptography.X509Certificates.X509CertificateLoader
-            .LoadCertificate(raw);
+        return X509CertificateLoader.LoadCertificate(raw);
     }
 
     /// <summary>
