@@ -251,7 +251,7 @@ public static class Inventory
     {
         var vistos = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var l = new List<Programa>();
-        static void Recorrer(RegistryKey? raiz, string ruta, ref HashSet<string> vistos, ref List<Programa> l)
+        static void Recorrer(RegistryKey? raiz, string ruta, HashSet<string> vistos, List<Programa> l)
         {
             using var k = raiz?.OpenSubKey(ruta);
             if (k is null) return;
@@ -275,12 +275,12 @@ public static class Inventory
                     e.GetValue("InstallDate") as string));
             }
         }
-        Recorrer(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", ref vistos, ref l);
-        Recorrer(Registry.LocalMachine, @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall", ref vistos, ref l);
+        Recorrer(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", vistos, l);
+        Recorrer(Registry.LocalMachine, @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall", vistos, l);
         // Only SIDs starting with S-1-5-21- are walked, and their _Classes keys are skipped. Only
         // profiles whose hive is loaded under HKU are seen.
         foreach (var p in Registry.Users.GetSubKeyNames().Where(s => s.StartsWith("S-1-5-21-") && !s.EndsWith("_Classes")))
-            Recorrer(Registry.Users, p + @"\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", ref vistos, ref l);
+            Recorrer(Registry.Users, p + @"\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", vistos, l);
         // Sorted by name, so the program cut in ToJson keeps the alphabetically first ones.
         return l.OrderBy(x => x.nombre, StringComparer.CurrentCultureIgnoreCase).ToList();
     }

@@ -125,7 +125,7 @@ public static class CasetaVentanas {
             int n = 0;
             foreach (ManagementBaseObject m in sondas.Get())
                 using (m)
-                    if (m["Active"] is true && m["Active"] is bool) n++;   // sólo las que tienen señal de entrada
+                    if (m["Active"] is true) n++;   // sólo las que tienen señal de entrada
             // Zero active monitors is reported as null, the same as a failed count, not as 0.
             return n > 0 ? n : null;
         }
