@@ -106,14 +106,14 @@ public static class Inventory
         var cs = Wmi("SELECT Manufacturer, Model, TotalPhysicalMemory, Domain, PartOfDomain FROM Win32_ComputerSystem").First();
         var bios = Wmi("SELECT SerialNumber, SMBIOSBIOSVersion, ReleaseDate FROM Win32_BIOS").FirstOrDefault();
         var cpu = Wmi("SELECT Name, NumberOfCores, NumberOfLogicalProcessors FROM Win32_Processor").FirstOrDefault();
-        var tipo = Wmi("SELECT Manufacturer, Product FROM Win32_BaseBoard").FirstOrDefault();
+        var placa = Wmi("SELECT Manufacturer, Product FROM Win32_BaseBoard").FirstOrDefault();
         return new
         {
             nombre = Environment.MachineName,
             fabricante = Str(cs, "Manufacturer"), modelo = Str(cs, "Model"),
             serie = bios is null ? null : Str(bios, "SerialNumber"),
             bios = bios is null ? null : Str(bios, "SMBIOSBIOSVersion"),
-            placa = tipo is null ? null : $"{Str(tipo, "Manufacturer")} {Str(tipo, "Product")}".Trim(),
+            placa = placa is null ? null : $"{Str(placa, "Manufacturer")} {Str(placa, "Product")}".Trim(),
             cpu = cpu is null ? null : Str(cpu, "Name"), cpuNucleos = cpu?["NumberOfCores"], cpuHilos = cpu?["NumberOfLogicalProcessors"],
             ramGb = Math.Round(Convert.ToDouble(cs["TotalPhysicalMemory"] ?? 0UL) / 1_073_741_824d, 1),
             dominio = cs["PartOfDomain"] is true ? Str(cs, "Domain") : null,

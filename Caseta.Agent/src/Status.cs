@@ -222,12 +222,12 @@ public static class Status
                 ev.Dispose();
             return n;
         }
-        int raiz = Contar("Provider[@Name='Microsoft-Windows-WER-SystemErrorReporting'] and EventID=1001");
+        int pantallazos = Contar("Provider[@Name='Microsoft-Windows-WER-SystemErrorReporting'] and EventID=1001");
         int power = Contar("Provider[@Name='Microsoft-Windows-Kernel-Power'] and EventID=41");
         // A bugcheck is usually followed by a Kernel-Power 41 event on the next boot, so bugchecks
         // are subtracted from the power count. For example, 3 power events and 2 bugchecks give 1
         // unexplained reset. The result is clamped at 0.
-        return (raiz, Math.Max(0, power - raiz));
+        return (pantallazos, Math.Max(0, power - pantallazos));
     }
 
     private static object? Bateria()
