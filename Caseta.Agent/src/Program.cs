@@ -1,3 +1,5 @@
+using System.ServiceProcess;
+
 namespace Caseta.Agent;
 
 /// <summary>
@@ -43,7 +45,7 @@ public static class Program
         var agente = new Agente(args[i + 1], AgentState.DefaultPath);
         if (OperatingSystem.IsWindows() && !Environment.UserInteractive)
         {
-            System.ServiceProcess.ServiceBase.Run(new Servicio(agente));
+            ServiceBase.Run(new Servicio(agente));
             return 0;
         }
         using var cts = new CancellationTokenSource();
@@ -54,7 +56,7 @@ public static class Program
 
     /// <summary>El agente como servicio de Windows, con el supervisor de la bandeja.</summary>
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
-    private sealed class Servicio(Agente agente) : System.ServiceProcess.ServiceBase
+    private sealed class Servicio(Agente agente) : ServiceBase
     {
         private readonly CancellationTokenSource _cts = new();
         private Task? _tarea;

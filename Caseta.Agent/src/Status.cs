@@ -1,6 +1,7 @@
 using System.Diagnostics.Eventing.Reader;
 using System.Globalization;
 using System.Management;
+using System.Text.Json;
 using Microsoft.Win32;
 
 namespace Caseta.Agent;
@@ -38,7 +39,7 @@ public static class Status
         var reinicio = Probar<bool?>(ReinicioPendiente, null);
         object? smart = Probar<object?>(DiscosConAviso, null);
         object? bateria = Probar<object?>(Bateria, null);
-        var json = System.Text.Json.JsonSerializer.Serialize(new
+        var json = JsonSerializer.Serialize(new
         {
             discos,
             antivirus,
